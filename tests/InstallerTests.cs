@@ -56,7 +56,7 @@ public sealed class InstallerTests : IDisposable
  }
  private void Click(Form setup, string text, params DialogResult[] answers)
  {
-  dialogs.Clear(); foreach (DialogResult r in answers) replies.Enqueue(r);
+  dialogs.Clear(); replies.Clear(); foreach (DialogResult r in answers) replies.Enqueue(r);
   ButtonOf(setup, text).PerformClick();
   Application.DoEvents();
  }
