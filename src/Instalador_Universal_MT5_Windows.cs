@@ -3,13 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
-using System.Runtime.Versioning;
-using System.Security;
 using System.Security.Cryptography;
-using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
