@@ -130,7 +130,7 @@ public sealed class FQCompletion : Form
     private void PaintStage(object sender, PaintEventArgs e)
     {
         Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.Clear(Color.FromArgb(12, 15, 20));
-        float progress = Math.Min(1f, (float)frame / 32.0f);
+        float progress = Math.Min(1f, frame / 32.0f);
         float eased = 0.5f + 0.5f * (float)Math.Sin(progress * Math.PI / 2.0);
         float cx = 287, cy = 122;
         for (int ring = 5; ring >= 1; ring--)

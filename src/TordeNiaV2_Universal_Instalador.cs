@@ -83,7 +83,7 @@ public sealed class FQPremiumSetup : Form
   catch{}
   terminalSelect.SelectedIndex=0;
   if(count==0)status.Text="Nenhum MetaTrader 5 encontrado. Instale um MT5 de teste.";
-  else status.Text=""+count+" MetaTrader(s) encontrado(s). Selecione o destino acima.";
+  else status.Text=count+" MetaTrader(s) encontrado(s). Selecione o destino acima.";
   status.ForeColor=Color.Gainsboro;
   install.Enabled=false;
  }
@@ -119,7 +119,7 @@ public sealed class FQPremiumSetup : Form
  private void OnInstall(object sender,EventArgs e)
  {
   if(!confirm.Checked){MessageBox.Show(this,"Confirme a instalação do FQ_ADAM V2.","TordeNia");return;}
-  string raw=pathText.Text.Trim();string root=raw.Trim('"');
+  string root=pathText.Text.Trim().Trim('"');
   if(!Directory.Exists(root) || !string.Equals(new DirectoryInfo(root).Name,"MQL5",StringComparison.OrdinalIgnoreCase)
    || !Directory.Exists(Path.Combine(root,"Indicators")) || !Directory.Exists(Path.Combine(root,"Experts")))
   {
