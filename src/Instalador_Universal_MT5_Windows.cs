@@ -94,8 +94,8 @@ public static class FQAutoDeviceIdentity
             }
             byte[] hash;
             using (SHA256 sha = SHA256.Create()) hash = sha.ComputeHash(blob);
-            string pub = AsHex(blob), did = "ELLADEX-" + AsHex(hash);
-            return "FQ_V2_PUBLIC_ID_V1\ncng_key_name=" + KeyName + "\ndevice_id=" + did + "\np256_public_blob_hex=" + pub + "\n";
+            string pub = AsHex(blob), deviceId = "ELLADEX-" + AsHex(hash);
+            return "FQ_V2_PUBLIC_ID_V1\ncng_key_name=" + KeyName + "\ndevice_id=" + deviceId + "\np256_public_blob_hex=" + pub + "\n";
         }
         finally { if (key != null) key.Dispose(); }
     }

@@ -23,7 +23,7 @@ public sealed class FQPremiumSetup : Form
  {{"FQ_ADAM V2.ex5","Indicators"},{"FQ_ADAM_EA_V2.ex5","Experts"},{"libcrypto-1_1-x64.dll","Libraries"}};
 
  private static string Sha(byte[] bytes){using(SHA256 sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-","");}
- private bool ProtectedInstallation(string root)
+ private bool HasInstallation(string root)
  {
   return File.Exists(Path.Combine(root,"Indicators","FQ_ADAM V2.ex5"))
    || File.Exists(Path.Combine(root,"Files","FQ_V2_LICENSE_BOOTSTRAP.txt"))
@@ -40,7 +40,7 @@ public sealed class FQPremiumSetup : Form
    return;
   }
   pathText.Text=root;
-  bool alreadyInstalled=ProtectedInstallation(root);
+  bool alreadyInstalled=HasInstallation(root);
   install.Enabled=true;
   status.Text=alreadyInstalled ? "ATUALIZAÇÃO DISPONÍVEL: indicador existente será preservado em backup." : "INSTALAÇÃO DISPONÍVEL: confira o MetaTrader escolhido.";
   status.ForeColor=alreadyInstalled ? Color.Orange : Color.LightGreen;
@@ -58,8 +58,8 @@ public sealed class FQPremiumSetup : Form
    {
     foreach(string terminal in Directory.GetDirectories(terminalRoot))
     {
-     string metaTraderRoot=Path.Combine(terminal,"MQL5");
-     if(!(Directory.Exists(Path.Combine(metaTraderRoot,"Indicators")) && Directory.Exists(Path.Combine(metaTraderRoot,"Experts"))))continue;
+     string mql5Root=Path.Combine(terminal,"MQL5");
+     if(!(Directory.Exists(Path.Combine(mql5Root,"Indicators")) && Directory.Exists(Path.Combine(mql5Root,"Experts"))))continue;
      string label="MetaTrader 5";
      string originFile=Path.Combine(terminal,"origin.txt");
      if(File.Exists(originFile))
@@ -73,8 +73,8 @@ public sealed class FQPremiumSetup : Form
      }
      string shortId=new DirectoryInfo(terminal).Name;
      if(shortId.Length>8)shortId=shortId.Substring(0,8);
-     label=label+" ["+shortId+"]" + (ProtectedInstallation(metaTraderRoot)?"  -  JÁ INSTALADO / ATUALIZÁVEL":"  -  DISPONÍVEL");
-     terminalPaths[label]=metaTraderRoot;
+     label=label+" ["+shortId+"]" + (HasInstallation(mql5Root)?"  -  JÁ INSTALADO / ATUALIZÁVEL":"  -  DISPONÍVEL");
+     terminalPaths[label]=mql5Root;
      terminalSelect.Items.Add(label);
      count++;
     }
@@ -108,7 +108,7 @@ public sealed class FQPremiumSetup : Form
   terminalSelect.SelectedIndexChanged+=delegate{UpdateSelectedTerminal();};Controls.Add(terminalSelect);
   AddText("Pasta MQL5 de destino",24,281,640,20,9,Color.Gainsboro,true);
   pathText=new TextBox();pathText.Text="";pathText.SetBounds(24,308,500,31);pathText.BorderStyle=BorderStyle.FixedSingle;pathText.BackColor=Color.FromArgb(33,36,43);pathText.ForeColor=Color.White;pathText.ReadOnly=true;Controls.Add(pathText);
-  Button browse=AddButton("ESCOLHER",534,306,126,35,false);browse.Click+=delegate{using(FolderBrowserDialog d=new FolderBrowserDialog()){d.Description="Selecione a pasta de dados MQL5 do MetaTrader 5 que deseja instalar ou atualizar.";d.SelectedPath=Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);if(d.ShowDialog(this)==DialogResult.OK){pathText.Text=d.SelectedPath;bool already=ProtectedInstallation(pathText.Text);install.Enabled=true;status.Text=already?"ATUALIZAÇÃO DISPONÍVEL: backup e confirmação obrigatórios.":"Pasta escolhida. O destino será validado antes da instalação.";status.ForeColor=already?Color.Orange:Color.Gainsboro;}}};
+  Button browse=AddButton("ESCOLHER",534,306,126,35,false);browse.Click+=delegate{using(FolderBrowserDialog d=new FolderBrowserDialog()){d.Description="Selecione a pasta de dados MQL5 do MetaTrader 5 que deseja instalar ou atualizar.";d.SelectedPath=Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);if(d.ShowDialog(this)==DialogResult.OK){pathText.Text=d.SelectedPath;bool already=HasInstallation(pathText.Text);install.Enabled=true;status.Text=already?"ATUALIZAÇÃO DISPONÍVEL: backup e confirmação obrigatórios.":"Pasta escolhida. O destino será validado antes da instalação.";status.ForeColor=already?Color.Orange:Color.Gainsboro;}}};
   confirm=new CheckBox();confirm.Text="Instalar o FQ_ADAM V2. Não iniciar negociação automaticamente.";confirm.SetBounds(24,359,640,30);confirm.ForeColor=Color.FromArgb(221,193,126);confirm.Checked=true;confirm.Visible=false;Controls.Add(confirm);
   progress=new ProgressBar();progress.SetBounds(24,387,636,16);progress.Minimum=0;progress.Maximum=100;progress.Style=ProgressBarStyle.Continuous;Controls.Add(progress);
   status=AddText("Localizando instalações MT5...",24,415,630,42,9,Color.Silver,false);
@@ -125,14 +125,14 @@ public sealed class FQPremiumSetup : Form
   {
    MessageBox.Show(this,"Selecione a pasta MQL5 do MetaTrader. Use Arquivo > Abrir pasta de dados > MQL5.","Pasta de dados inválida",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;
   }
-  string openTerminalRoot=Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"MetaQuotes","Terminal"));
+  string terminalRoot=Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"MetaQuotes","Terminal"));
   string selectedMql5=Path.GetFullPath(root);
-  string selectedTerminal=Path.GetFullPath(Path.Combine(selectedMql5,"..",".."));
-  if(!string.Equals(selectedTerminal,openTerminalRoot,StringComparison.OrdinalIgnoreCase))
+  string selectedTerminalRoot=Path.GetFullPath(Path.Combine(selectedMql5,"..",".."));
+  if(!string.Equals(selectedTerminalRoot,terminalRoot,StringComparison.OrdinalIgnoreCase))
   {
    MessageBox.Show(this,"Execute a instalacao na mesma conta Windows que abre o MetaTrader 5. A identidade segura pertence ao usuario do MT5.","Perfil Windows diferente",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;
   }
-  bool alreadyInstalled=ProtectedInstallation(root);
+  bool alreadyInstalled=HasInstallation(root);
   string message=alreadyInstalled
    ? "Você selecionou um MetaTrader que já possui o FQ_ADAM V2.\n\nInstalar agora SUBSTITUIRÁ o indicador existente pela versão oficial.\nA autorização anterior será preservada em backup; o indicador novo poderá solicitar nova aprovação no ELLADEX Atendimento.\nO EA também será atualizado. Feche o MetaTrader e interrompa operações antes de prosseguir.\n\nDestino: " + root + "\n\nDeseja atualizar e criar backup?"
    : "Confirmar instalação oficial neste MetaTrader?\n\nDestino: " + root + "\n\nO EA também será instalado. Deseja instalar?";
